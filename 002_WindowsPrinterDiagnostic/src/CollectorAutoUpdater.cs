@@ -106,8 +106,8 @@ internal static class CollectorAutoUpdater
                 // total below still enforces the limit.
                 if (response.Content.Headers.ContentLength > MaximumPackageBytes)
                     throw new InvalidDataException("Pacote excede o limite permitido.");
-                await using var input = await response.Content.ReadAsStreamAsync();
-                await using var output = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
+                using var input = await response.Content.ReadAsStreamAsync();
+                using var output = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 var buffer = new byte[128 * 1024];
                 long total = 0;

@@ -44,7 +44,7 @@ internal static class CollectorSupportLog
 
     public static string FilePath => Path.Combine(DirectoryPath, "collector-support-diagnostic.log");
 
-    public static void Write(string action, string stage, string message, Exception? exception = null, object? details = null)
+    public static void Write(string action, string stage, string message, Exception? exception = null, object? data = null)
     {
         try
         {
@@ -58,7 +58,7 @@ internal static class CollectorSupportLog
                 machine = Environment.MachineName,
                 user = $"{Environment.UserDomainName}\\{Environment.UserName}",
                 elevated = IsAdministrator(), executablePath = Environment.ProcessPath,
-                details,
+                details = data,
                 exception = exception is null ? null : new
                 {
                     type = exception.GetType().FullName, message = exception.Message,
@@ -140,7 +140,7 @@ internal static class CollectorSupportLog
 
         // The snapshot goes through Write, so any failure while writing it is swallowed like any
         // other support record.
-        Write("operational-snapshot", reason, "Collector operational snapshot.", details: snapshot);
+        Write("operational-snapshot", reason, "Collector operational snapshot.", data: snapshot);
     }
 
     public static void OpenDirectory()
@@ -302,7 +302,7 @@ internal sealed class CollectorWindowsService : ServiceBase
                 if (updateRequested || DateTimeOffset.UtcNow >= nextUpdate)
                 {
                     var code = await CollectorAutoUpdater.CheckAndInstallAsync(
-                        AppSettings.Load(Program.GetSettingsPath()), dataDirectory, resident: false);
+                        AppSettings.Load(Program.GetSettingsPath()), dataDirectory, waitForCurrentProcess: false);
                     ServiceLog(logPath, $"Signed update check completed with code {code}; forced={updateRequested}.");
                     // Exit code 10 from the updater ends the supervising loop. The service process
                     // stays up, but it no longer restarts the resident or checks for updates until

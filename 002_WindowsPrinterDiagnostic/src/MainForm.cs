@@ -1690,7 +1690,7 @@ internal sealed class MainForm : Form
         };
     }
 
-    private static HttpClient CreateHttpClient(AppSettings settings)
+    internal static HttpClient CreateHttpClient(AppSettings settings)
     {
         var client = new HttpClient
         {
@@ -1768,7 +1768,7 @@ internal sealed class MainForm : Form
         });
     }
 
-    private static bool IsAdministrator()
+    internal static bool IsAdministrator()
     {
         // This checks the current process token; the result changes only when the console runs
         // elevated.

@@ -91,3 +91,21 @@ internal static class NativeMethods
         public uint AveragePPM;
     }
 }
+
+/// <summary>
+/// PRINTER_INFO_2.Status bits (winspool.h) that the providers test.
+/// </summary>
+[Flags]
+internal enum PrinterStatus : uint
+{
+    PRINTER_STATUS_OFFLINE = 0x00000080
+}
+
+/// <summary>
+/// PRINTER_INFO_2.Attributes bits (winspool.h) that the providers test.
+/// </summary>
+[Flags]
+internal enum PrinterAttributes : uint
+{
+    PRINTER_ATTRIBUTE_SHARED = 0x00000008
+}

@@ -9,7 +9,7 @@ internal static class WmiHelpers
     /// <summary>
     /// Property names are matched case-insensitively, like WMI property names.
     /// </summary>
-    public static Dictionary<string, object?> ToDictionary(ManagementBaseObject obj)
+    public static Dictionary<string, object?> ToDictionary(this ManagementBaseObject obj)
     {
         var result = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         foreach (var data in obj.Properties)
