@@ -28,7 +28,6 @@ internal static class WmiPrinterProvider
                 Location = raw.GetString("Location"),
                 Comment = raw.GetString("Comment"),
                 PnpDeviceId = raw.GetString("PNPDeviceID"),
-                DeviceInstanceId = raw.GetString("DeviceID"),
                 Manufacturer = raw.GetString("Manufacturer"),
                 Model = ModelFromName(raw.GetString("Name"), raw.GetString("DriverName")),
                 RawProviders = { ["WMI Win32_Printer"] = raw }

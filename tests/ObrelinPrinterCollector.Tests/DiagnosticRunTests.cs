@@ -31,4 +31,36 @@ public sealed class DiagnosticRunTests
         Assert.All(report.ProviderResults, provider => Assert.Contains(log, line => line.Contains("] " + provider.Name + " (")));
         Assert.Contains(log, line => line.Contains("[FALHA System.IO.FileNotFoundException] Lexmark Status Center"));
     }
+
+    [Fact]
+    public void StandInMachineGivesOneMergedEntryPerPrinterWithEveryProvidersFields()
+    {
+        var report = Program.RunDiagnostic(TestPaths.NewDirectory());
+
+        Assert.Equal(["HP LaserJet Pro M404dn", "Lexmark MS610de"], report.Printers.Select(printer => printer.Name).OrderBy(name => name));
+        var lexmark = report.Printers.Single(printer => printer.Name == "Lexmark MS610de");
+        Assert.Equal("Lexmark Universal v2 XL", lexmark.DriverName);
+        Assert.Equal("USB001", lexmark.PortName);
+        Assert.Equal("3", lexmark.Status);
+        Assert.True(lexmark.Default);
+        Assert.True(lexmark.IsUsbPrinter);
+        Assert.Equal(("043D", "0229"), (lexmark.UsbVid, lexmark.UsbPid));
+        Assert.Equal("45146461BK7X2", lexmark.SerialNumber);
+        Assert.Contains(@"USB\VID_043D&PID_0229", lexmark.HardwareIds);
+        Assert.Equal("Lexmark MS610de", lexmark.Model);
+        Assert.Equal("4514-646", lexmark.RawProviders["Lexmark local status metadata"]["LexmarkModelCode"]);
+        Assert.Contains(lexmark.Counters, counter => counter is { Name: "PageCount", Source: "Bidirectional driver data" } && Convert.ToInt32(counter.Value) == 48213);
+        Assert.Contains(lexmark.Consumables, item => item is { Name: "TonerLevel", Source: "Bidirectional driver data" } && Convert.ToInt32(item.Value) == 62);
+        Assert.Equal("Lexmark MS610de", lexmark.RawProviders["Windows bidirectional XML"][@"\Printer.DeviceInfo:Model:Model"]);
+        Assert.Contains(lexmark.Consumables, item => item is { Name: "MaintenanceKitLevel", Source: "Windows bidirectional XML" } && Convert.ToDouble(item.Value) == 41);
+
+        var hp = report.Printers.Single(printer => printer.Name == "HP LaserJet Pro M404dn");
+        Assert.False(hp.IsUsbPrinter);
+        Assert.True(hp.Shared);
+        Assert.Contains(hp.Counters, counter => counter.Name == "TotalPageCount" && Convert.ToInt32(counter.Value) == 12877);
+        Assert.Contains(hp.Consumables, item => item.Name == "BlackCartridgeLevel" && Convert.ToInt32(item.Value) == 35);
+        // The bidi stand-in holds no data for the network printer, so its bind fails for that printer alone.
+        Assert.Contains("Windows bidirectional XML", hp.ProviderErrors.Keys);
+        Assert.DoesNotContain("Windows bidirectional XML", lexmark.ProviderErrors.Keys);
+    }
 }

@@ -1,0 +1,42 @@
+/* Stand-in for the parts of kernel32.dll the collector calls on machines without Windows: the
+   library loading of the firmware bridge (UTF-16 paths handed to the Linux loader, Windows error
+   codes in errno, where Mono reads the last error) and the console session query of the service
+   (no session is attached to this headless machine's console). Mono loads it as libkernel32.so. */
+#include "standin.h"
+
+#define ERROR_MOD_NOT_FOUND 126
+#define ERROR_PROC_NOT_FOUND 127
+
+int SetDllDirectoryW(const char16_t *path)
+{
+    (void)path;
+    return 1;
+}
+
+void *LoadLibraryW(const char16_t *file)
+{
+    char *path = standin_to_utf8(file);
+    void *module = dlopen(path, RTLD_NOW | RTLD_LOCAL);
+    free(path);
+    if (!module)
+        errno = ERROR_MOD_NOT_FOUND;
+    return module;
+}
+
+void *GetProcAddress(void *module, const char *name)
+{
+    void *procedure = dlsym(module, name);
+    if (!procedure)
+        errno = ERROR_PROC_NOT_FOUND;
+    return procedure;
+}
+
+int FreeLibrary(void *module)
+{
+    return dlclose(module) == 0;
+}
+
+uint32_t WTSGetActiveConsoleSessionId(void)
+{
+    return 0xFFFFFFFFu;
+}
