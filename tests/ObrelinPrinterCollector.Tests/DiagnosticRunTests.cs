@@ -53,10 +53,13 @@ public sealed class DiagnosticRunTests
         Assert.Contains(lexmark.Consumables, item => item is { Name: "TonerLevel", Source: "Bidirectional driver data" } && Convert.ToInt32(item.Value) == 62);
         Assert.Equal("Lexmark MS610de", lexmark.RawProviders["Windows bidirectional XML"][@"\Printer.DeviceInfo:Model:Model"]);
         Assert.Contains(lexmark.Consumables, item => item is { Name: "MaintenanceKitLevel", Source: "Windows bidirectional XML" } && Convert.ToDouble(item.Value) == 41);
+        Assert.Equal(("LW80.PRL.P232", "LW80.PRL.P232", "P232"), (lexmark.Firmware, lexmark.FirmwareFull, lexmark.FirmwareShort));
+        Assert.Equal("Lexmark official firmware utility", lexmark.FirmwareSource);
 
         var hp = report.Printers.Single(printer => printer.Name == "HP LaserJet Pro M404dn");
         Assert.False(hp.IsUsbPrinter);
         Assert.True(hp.Shared);
+        Assert.Null(hp.Firmware ?? hp.FirmwareFull ?? hp.FirmwareShort ?? hp.FirmwareSource);
         Assert.Contains(hp.Counters, counter => counter.Name == "TotalPageCount" && Convert.ToInt32(counter.Value) == 12877);
         Assert.Contains(hp.Consumables, item => item.Name == "BlackCartridgeLevel" && Convert.ToInt32(item.Value) == 35);
         // The bidi stand-in holds no data for the network printer, so its bind fails for that printer alone.
