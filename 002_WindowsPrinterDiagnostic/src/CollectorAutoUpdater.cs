@@ -176,8 +176,8 @@ internal static class CollectorAutoUpdater
     private static Uri BuildUri(string serverBaseUrl, string pathOrUrl)
     {
         // An absolute URL in the manifest is used as given and does not have to be on the
-        // configured server.
-        if (Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absolute)) return absolute;
+        // configured server. A rooted path stays on the server even where it parses as a file URI.
+        if (Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absolute) && !absolute.IsFile) return absolute;
         return new Uri(new Uri(serverBaseUrl.TrimEnd('/') + "/"), pathOrUrl.TrimStart('/'));
     }
 

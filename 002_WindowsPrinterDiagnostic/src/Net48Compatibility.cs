@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -17,13 +15,10 @@ namespace WindowsPrinterDiagnostic
         extension(Environment)
         {
             /// <summary>
-            /// The collector's own executable. Under Mono the process image is the mono runtime, so
-            /// the entry assembly names the .exe that was started.
+            /// The collector's own executable. Under Mono the process image is the mono runtime
+            /// (or mono-service), so the collector's assembly names the .exe.
             /// </summary>
-            public static string? ProcessPath =>
-                Assembly.GetEntryAssembly()?.Location is { Length: > 0 } path
-                    ? path
-                    : Process.GetCurrentProcess().MainModule?.FileName;
+            public static string? ProcessPath => typeof(Net48Compatibility).Assembly.Location;
         }
 
         extension(double)
