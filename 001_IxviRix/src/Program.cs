@@ -74,7 +74,7 @@ internal static class Program
         }
     }
 
-    private static void ExtractPayload(string destinationPath)
+    internal static void ExtractPayload(string destinationPath)
     {
         var assembly = Assembly.GetExecutingAssembly();
         // Takes the first resource whose name ends with payload.zip, ignoring case, so the

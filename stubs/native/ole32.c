@@ -21,7 +21,7 @@ static const GUID IID_IBidiSpl2 = { 0x0E8F51B8, 0x8273, 0x4906, { 0x8E, 0x7B, 0x
 
 typedef struct { char *device, *schema, *type, *value; } bidi_value;
 static bidi_value *values;
-static int value_count, loaded;
+static int value_count;
 
 typedef struct bidi_object bidi_object;
 typedef struct {
@@ -48,14 +48,17 @@ static void add_value(const char *section, const char *key, const char *value)
     values[value_count++].value = strdup(colon ? colon + 1 : value);
 }
 
-static void load(void)
+static void read_data(void)
 {
     char path[4096];
-    if (loaded)
-        return;
-    loaded = 1;
-    standin_data_path((const void *)load, "bidi-data.txt", path, sizeof path);
+    standin_data_path((const void *)read_data, "bidi-data.txt", path, sizeof path);
     standin_load(path, add_value);
+}
+
+static void load(void)
+{
+    static pthread_once_t once = PTHREAD_ONCE_INIT;
+    pthread_once(&once, read_data);
 }
 
 /* A device is named by its queue name, alone or as \\server\queue. */

@@ -37,7 +37,7 @@ typedef struct {
 } queue;
 
 static queue *queues;
-static int queue_count, loaded;
+static int queue_count;
 
 /* "[queue name]" opens a queue; "Field=value" sets a PRINTER_INFO_2 field; "Key\Name=type:value"
    adds driver data under Key (types sz, dword, multi_sz with '|' between strings). */
@@ -66,14 +66,17 @@ static void add_entry(const char *section, const char *key, const char *value)
             q->number[i] = (uint32_t)strtoul(value, NULL, 0);
 }
 
-static void load(void)
+static void read_data(void)
 {
     char path[4096];
-    if (loaded)
-        return;
-    loaded = 1;
-    standin_data_path((const void *)load, "spooler-data.txt", path, sizeof path);
+    standin_data_path((const void *)read_data, "spooler-data.txt", path, sizeof path);
     standin_load(path, add_entry);
+}
+
+static void load(void)
+{
+    static pthread_once_t once = PTHREAD_ONCE_INIT;
+    pthread_once(&once, read_data);
 }
 
 static queue *find_handle(void *handle)
