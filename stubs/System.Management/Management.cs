@@ -5,7 +5,6 @@
 // as WMI fails for an invalid class.
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
