@@ -18,7 +18,8 @@ public sealed class InstallerPayloadTests
         Assert.Contains("Instalar-Obrelin-Coletor.cmd", names);
         Assert.Contains("ObrelinPrinterCollector.exe", names);
         Assert.Contains("LexmarkFirmwareBridge.exe", names);
-        Assert.DoesNotContain(names, name => name.EndsWith(".so") || name.EndsWith("-data.txt") || name == "System.Management.dll");
+        Assert.DoesNotContain(names, name => name.EndsWith(".so") || name.EndsWith("-data.txt") || name == "System.Management.dll"
+            || name == "System.ServiceProcess.dll" || name == "sc.exe");
 
         // The collector in the payload binds to the framework's System.Management, not the WMI stand-in.
         var collector = Path.Combine(directory, "ObrelinPrinterCollector.exe");

@@ -1,0 +1,43 @@
+// Stand-in for the Windows service control tool (sc.exe) on machines without Windows. Only
+// "create NAME binPath= COMMAND [start= TYPE] [DisplayName= TEXT]": it writes the service's key
+// where Windows keeps it, HKLM\SYSTEM\CurrentControlSet\Services\NAME (Mono's registry at
+// MONO_REGISTRY_PATH), which the System.ServiceProcess stand-in reads. Anything else exits
+// non-zero with a message.
+using System;
+using System.Collections.Generic;
+using Microsoft.Win32;
+
+internal static class Program
+{
+    private static readonly string[] StartTypes = ["boot", "system", "auto", "demand", "disabled"];
+
+    private static int Main(string[] args)
+    {
+        var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        for (var index = 2; index + 1 < args.Length && args[index].EndsWith("=", StringComparison.Ordinal); index += 2)
+            options[args[index].TrimEnd('=')] = args[index + 1];
+        var start = Array.IndexOf(StartTypes, options.TryGetValue("start", out var startType) ? startType.ToLowerInvariant() : "demand");
+        if (args.Length < 2 || !args[0].Equals("create", StringComparison.OrdinalIgnoreCase)
+            || !options.TryGetValue("binPath", out var binPath) || start < 0)
+        {
+            Console.WriteLine("[SC] This stand-in only does: create NAME binPath= COMMAND [start= boot|system|auto|demand|disabled] [DisplayName= TEXT]");
+            return 87;
+        }
+
+        var keyPath = @"SYSTEM\CurrentControlSet\Services\" + args[1];
+        using (var existing = Registry.LocalMachine.OpenSubKey(keyPath))
+        {
+            if (existing?.GetValue("ImagePath") is not null)
+            {
+                Console.WriteLine("[SC] CreateService FAILED 1073: The specified service already exists.");
+                return 1073;
+            }
+        }
+        using var key = Registry.LocalMachine.CreateSubKey(keyPath);
+        key.SetValue("ImagePath", binPath, RegistryValueKind.ExpandString);
+        key.SetValue("DisplayName", options.TryGetValue("DisplayName", out var displayName) ? displayName : args[1]);
+        key.SetValue("Start", start, RegistryValueKind.DWord);
+        Console.WriteLine("[SC] CreateService SUCCESS");
+        return 0;
+    }
+}

@@ -1,0 +1,98 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+using System.Text.Json;
+using Microsoft.Win32;
+using WindowsPrinterDiagnostic;
+
+namespace ObrelinPrinterCollector.Tests;
+
+/// <summary>
+/// The supervisor service as the console installs and starts it, on the test output's copy of the
+/// sample registry (no service installed); each test removes the service and stops the processes
+/// it started.
+/// </summary>
+public sealed class SupervisorServiceTests : IDisposable
+{
+    private const string ServiceKey = @"SYSTEM\CurrentControlSet\Services\" + CollectorWindowsService.WindowsServiceName;
+    private static readonly string ServiceLogPath = Path.Combine(Program.GetDataDirectory(), "printer-collector-service.log");
+    private readonly string? _display = Environment.GetEnvironmentVariable("DISPLAY");
+    private readonly long _serviceLogStart = File.Exists(ServiceLogPath) ? new FileInfo(ServiceLogPath).Length : 0;
+    private int? _residentProcessId;
+
+    public SupervisorServiceTests() => Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
+
+    [Fact]
+    public void SavingPeriodicCollectionInstallsAndStartsTheServiceWhichWaitsWithoutADisplay()
+    {
+        Environment.SetEnvironmentVariable("DISPLAY", null);
+
+        var result = MainForm.ConfigureStartupTask(true, 1);
+
+        Assert.True(result.Success, result.Message);
+        Assert.StartsWith("Servico supervisor ObrelinPrinterCollector instalado e em execucao.", result.Message);
+        using (var controller = new ServiceController(CollectorWindowsService.WindowsServiceName))
+            Assert.Equal(ServiceControllerStatus.Running, controller.Status);
+        using (var key = Registry.LocalMachine.OpenSubKey(ServiceKey)!)
+            Assert.Equal($"\"{Environment.ProcessPath}\" --service", key.GetValue("ImagePath"));
+        Assert.True(WaitFor(() => ServiceLogSinceStart().Contains("Resident is waiting for an interactive Windows session.")));
+    }
+
+    [Fact]
+    public void ServiceWhoseProgramCannotStartIsReportedWithTheReason()
+    {
+        using (var key = Registry.LocalMachine.CreateSubKey(ServiceKey))
+            key.SetValue("ImagePath", "\"/nao-existe/ObrelinPrinterCollector.exe\" --service");
+
+        var (success, message) = MainForm.ConfigureStartupTask(true, 1);
+
+        Assert.False(success);
+        Assert.StartsWith("O servico supervisor do Windows nao esta disponivel neste computador: Cannot start service ObrelinPrinterCollector", message);
+        Assert.Contains("/nao-existe/ObrelinPrinterCollector.exe", message);
+    }
+
+    public void Dispose()
+    {
+        using (var key = Registry.LocalMachine.OpenSubKey(ServiceKey))
+            Stop(key?.GetValue("ProcessId") as int?);
+        Stop(_residentProcessId);
+        Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
+        Environment.SetEnvironmentVariable("DISPLAY", _display);
+    }
+
+    private string ServiceLogSinceStart()
+    {
+        if (!File.Exists(ServiceLogPath)) return "";
+        using var stream = new FileStream(ServiceLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Position = Math.Min(_serviceLogStart, stream.Length);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    private static int? ReadProcessId(string path)
+    {
+        try { return JsonDocument.Parse(File.ReadAllText(path).TrimStart('\uFEFF')).RootElement.GetProperty("processId").GetInt32(); }
+        catch (Exception exception) when (exception is IOException or JsonException) { return null; }
+    }
+
+    private static bool WaitFor(Func<bool> condition)
+    {
+        for (var attempt = 0; attempt < 120; attempt++)
+        {
+            if (condition()) return true;
+            Thread.Sleep(250);
+        }
+        return false;
+    }
+
+    private static void Stop(int? processId)
+    {
+        if (processId is null) return;
+        try
+        {
+            using var process = Process.GetProcessById(processId.Value);
+            process.Kill();
+        }
+        catch (ArgumentException)
+        {
+        }
+    }
+}
