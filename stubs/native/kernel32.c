@@ -1,10 +1,12 @@
 /* Stand-in for the parts of kernel32.dll the collector calls on machines without Windows: the
    library loading of the firmware bridge (UTF-16 paths handed to the Linux loader, Windows error
-   codes in errno, where Mono reads the last error) and the console session query of the service
-   (no session is attached to this headless machine's console). Mono loads it as libkernel32.so. */
+   codes in errno, where Mono reads the last error) and, for the service, the console session query
+   (the X display's session, standin.h) and CloseHandle of the handles the session stand-ins hand
+   out. Mono loads it as libkernel32.so. */
 #include "standin.h"
 
 #define ERROR_MOD_NOT_FOUND 126
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_PROC_NOT_FOUND 127
 
 int SetDllDirectoryW(const char16_t *path)
@@ -38,5 +40,13 @@ int FreeLibrary(void *module)
 
 uint32_t WTSGetActiveConsoleSessionId(void)
 {
-    return 0xFFFFFFFFu;
+    return standin_display_session();
+}
+
+/* The tokens and process handles of the session stand-ins hold nothing to release. */
+int CloseHandle(void *handle)
+{
+    if (!handle)
+        errno = ERROR_INVALID_HANDLE;
+    return handle != NULL;
 }

@@ -13,6 +13,15 @@
 #include <strings.h>
 #include <uchar.h>
 
+/* The Windows session of this machine's desktop: while an X display is set (DISPLAY) it is session
+   1; without one no session is attached to the console. */
+#define STANDIN_NO_SESSION 0xFFFFFFFFu
+static inline uint32_t standin_display_session(void)
+{
+    const char *display = getenv("DISPLAY");
+    return display && *display ? 1 : STANDIN_NO_SESSION;
+}
+
 /* Path of NAME in the folder of the library that holds ADDRESS. */
 static inline void standin_data_path(const void *address, const char *name, char *path, size_t size)
 {

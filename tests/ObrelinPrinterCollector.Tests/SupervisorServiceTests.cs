@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using WindowsPrinterDiagnostic;
 
@@ -35,6 +36,21 @@ public sealed class SupervisorServiceTests : IDisposable
         using (var key = Registry.LocalMachine.OpenSubKey(ServiceKey)!)
             Assert.Equal($"\"{Environment.ProcessPath}\" --service", key.GetValue("ImagePath"));
         Assert.True(WaitFor(() => ServiceLogSinceStart().Contains("Resident is waiting for an interactive Windows session.")));
+    }
+
+    [Fact]
+    public void ServiceStartsTheResidentInTheDisplaySession()
+    {
+        Assert.False(string.IsNullOrEmpty(_display), "The resident needs an X display (DISPLAY).");
+
+        Assert.True(MainForm.ConfigureStartupTask(true, 1).Success);
+
+        Match started = Match.Empty;
+        Assert.True(WaitFor(() => (started = Regex.Match(ServiceLogSinceStart(), @"Resident started in session 1; processId=(\d+)\.")).Success));
+        _residentProcessId = int.Parse(started.Groups[1].Value);
+        Assert.Contains("--resident\0--service-supervised", File.ReadAllText($"/proc/{_residentProcessId}/cmdline"));
+        var statePath = Path.Combine(Program.GetDataDirectory(), "printer-collector-resident-state.json");
+        Assert.True(WaitFor(() => File.Exists(statePath) && ReadProcessId(statePath) == _residentProcessId));
     }
 
     [Fact]
