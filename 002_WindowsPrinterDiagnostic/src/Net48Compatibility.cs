@@ -15,8 +15,8 @@ namespace WindowsPrinterDiagnostic
         extension(Environment)
         {
             /// <summary>
-            /// The collector's own executable. Under Mono the process image is the mono runtime
-            /// (or mono-service), so the collector's assembly names the .exe.
+            /// The collector's own executable. Under Mono the process image is the mono runtime,
+            /// so the collector's assembly names the .exe.
             /// </summary>
             public static string? ProcessPath => typeof(Net48Compatibility).Assembly.Location;
         }
