@@ -1670,14 +1670,20 @@ internal sealed class MainForm : Form
         // sees what is on screen.
         SaveSelectedPrinterKeysToSettings();
         var selectedPrinters = Program.ResolveSelectedPrinters(report, _settings, Program.GetSettingsPath(), true);
+        EnsureCollectorInstallationId();
+        return BuildSelectedReport(report, selectedPrinters, _settings);
+    }
+
+    internal static DiagnosticReport BuildSelectedReport(DiagnosticReport report, List<PrinterDiagnostic> selectedPrinters, AppSettings settings)
+    {
         return new DiagnosticReport
         {
             CollectorVersion = report.CollectorVersion,
             MachineName = report.MachineName,
             UserName = report.UserName,
-            CollectorInstallationId = EnsureCollectorInstallationId(),
+            CollectorInstallationId = settings.CollectorInstallationId,
             IsAdministrator = report.IsAdministrator,
-            CollectionIntervalMinutes = _settings.CollectionIntervalMinutes,
+            CollectionIntervalMinutes = settings.CollectionIntervalMinutes,
             RealtimeEnabled = false,
             StartedAt = report.StartedAt,
             FinishedAt = report.FinishedAt,

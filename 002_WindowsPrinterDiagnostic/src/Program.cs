@@ -179,23 +179,7 @@ internal static class Program
             // Saving creates the installation id on first use, as the console does before it sends.
             if (string.IsNullOrWhiteSpace(settings.CollectorInstallationId))
                 settings.Save(settingsPath);
-            var outgoing = new DiagnosticReport
-            {
-                CollectorVersion = report.CollectorVersion,
-                MachineName = report.MachineName,
-                UserName = report.UserName,
-                CollectorInstallationId = settings.CollectorInstallationId,
-                IsAdministrator = report.IsAdministrator,
-                CollectionIntervalMinutes = settings.CollectionIntervalMinutes,
-                RealtimeEnabled = false,
-                StartedAt = report.StartedAt,
-                FinishedAt = report.FinishedAt,
-                Printers = selected,
-                ProviderResults = report.ProviderResults,
-                JsonPath = report.JsonPath,
-                LogPath = report.LogPath,
-                Summary = Summary.From(selected, report.ProviderResults)
-            };
+            var outgoing = MainForm.BuildSelectedReport(report, selected, settings);
 
             var ingestUri = settings.BuildIngestUri();
             AutomationLog(logPath, $"Enviando {selected.Count} impressora(s) para {ingestUri}.");
