@@ -19,7 +19,7 @@ public sealed class InstallerPayloadTests
         Assert.Contains("ObrelinPrinterCollector.exe", names);
         Assert.Contains("LexmarkFirmwareBridge.exe", names);
         Assert.DoesNotContain(names, name => name.EndsWith(".so") || name.EndsWith("-data.txt") || name == "System.Management.dll"
-            || name == "System.ServiceProcess.dll" || name == "sc.exe");
+            || name == "System.ServiceProcess.dll" || name == "sc.exe" || name == "schtasks.exe");
 
         // The collector in the payload binds to the framework's System.Management, not the WMI stand-in.
         var collector = Path.Combine(directory, "ObrelinPrinterCollector.exe");

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -64,6 +65,25 @@ public sealed class SupervisorServiceTests : IDisposable
         Assert.False(success);
         Assert.StartsWith("O servico supervisor do Windows nao esta disponivel neste computador: Cannot start service ObrelinPrinterCollector", message);
         Assert.Contains("/nao-existe/ObrelinPrinterCollector.exe", message);
+    }
+
+    [Fact]
+    public void LegacyTaskCleanupDeletesTheEarlierVersionsTasksAndRecordsTheTopology()
+    {
+        const string LegacyTaskKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Schedule\TaskCache\Tree\Obrelin Printer Collector Worker";
+        // The sample machine ships this task; an earlier run of this test deleted it from the copy.
+        Registry.LocalMachine.CreateSubKey(LegacyTaskKey)!.Dispose();
+        var topologyPath = Path.Combine(Directory.CreateDirectory(Program.GetDataDirectory()).FullName, "printer-collector-topology.json");
+        File.Delete(topologyPath);
+        var cleanup = typeof(CollectorWindowsService).GetMethod("CleanupLegacyScheduledTasks", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        Assert.True((bool)cleanup.Invoke(null, [Program.GetDataDirectory(), ServiceLogPath])!, ServiceLogSinceStart());
+
+        using (var task = Registry.LocalMachine.OpenSubKey(LegacyTaskKey))
+            Assert.Null(task);
+        var removed = JsonDocument.Parse(File.ReadAllText(topologyPath).TrimStart('\uFEFF')).RootElement.GetProperty("legacyTasksRemoved");
+        Assert.Contains("Obrelin Printer Collector Worker", removed.EnumerateArray().Select(name => name.GetString()));
+        Assert.DoesNotContain("schtasks", ServiceLogSinceStart());
     }
 
     public void Dispose()
