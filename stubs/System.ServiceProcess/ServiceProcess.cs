@@ -3,7 +3,8 @@
 // HKLM\SYSTEM\CurrentControlSet\Services\<name> with ImagePath, DisplayName and Start (written by the
 // sc.exe stand-in; Mono keeps the registry under MONO_REGISTRY_PATH). A service is installed while
 // its key holds an ImagePath. ServiceBase.Run hosts the service in the calling process and records
-// that process there as ProcessId; the service is Running while that process is alive.
+// that process there as ProcessId; the service is Running while that process is alive, until
+// "sc.exe stop" records a StopRequested value there, on which Run calls OnStop and returns.
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -150,14 +151,30 @@ namespace System.ServiceProcess
 
         /// <summary>
         /// Records this process as the running service, starts it with the process's arguments and
-        /// keeps the process alive; the service ends with the process.
+        /// polls the service's key until sc.exe records a stop request; then clears the request and
+        /// the process, stops the service and returns.
         /// </summary>
         public static void Run(ServiceBase service)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(ServiceController.ServicesKey + "\\" + service.ServiceName))
+            var keyPath = ServiceController.ServicesKey + "\\" + service.ServiceName;
+            using (var key = Registry.LocalMachine.CreateSubKey(keyPath))
                 key.SetValue("ProcessId", Process.GetCurrentProcess().Id, RegistryValueKind.DWord);
             service.OnStart(Environment.GetCommandLineArgs().Skip(1).ToArray());
-            Thread.Sleep(Timeout.Infinite);
+            while (true)
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(keyPath, true))
+                {
+                    if (key?.GetValue("StopRequested") is not null)
+                    {
+                        key.DeleteValue("StopRequested");
+                        break;
+                    }
+                }
+                Thread.Sleep(250);
+            }
+            service.OnStop();
+            using (var key = Registry.LocalMachine.OpenSubKey(keyPath, true))
+                key?.DeleteValue("ProcessId", false);
         }
     }
 

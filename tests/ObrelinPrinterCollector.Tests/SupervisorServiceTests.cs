@@ -68,6 +68,25 @@ public sealed class SupervisorServiceTests : IDisposable
     }
 
     [Fact]
+    public void ScStopReachesTheServicesOnStopSoItsProcessEndsByItself()
+    {
+        Environment.SetEnvironmentVariable("DISPLAY", null);
+        Assert.True(MainForm.ConfigureStartupTask(true, 1).Success);
+        int processId;
+        using (var key = Registry.LocalMachine.OpenSubKey(ServiceKey)!)
+            processId = (int)key.GetValue("ProcessId")!;
+        var serviceControl = typeof(Program).GetMethod("RunServiceControl", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        serviceControl.Invoke(null, ["stop " + CollectorWindowsService.WindowsServiceName]);
+
+        Assert.True(WaitFor(() => !Directory.Exists($"/proc/{processId}")), "The service process did not end.");
+        using (var controller = new ServiceController(CollectorWindowsService.WindowsServiceName))
+            Assert.Equal(ServiceControllerStatus.Stopped, controller.Status);
+        var again = Assert.Throws<TargetInvocationException>(() => serviceControl.Invoke(null, ["stop " + CollectorWindowsService.WindowsServiceName]));
+        Assert.Contains("[SC] ControlService FAILED 1062", again.InnerException!.Message);
+    }
+
+    [Fact]
     public void LegacyTaskCleanupDeletesTheEarlierVersionsTasksAndRecordsTheTopology()
     {
         const string LegacyTaskKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Schedule\TaskCache\Tree\Obrelin Printer Collector Worker";
