@@ -72,6 +72,11 @@ internal static class Program
                 MessageBoxIcon.Error);
             return 1;
         }
+        finally
+        {
+            // Whether or not the script ran, it is not running now, so the payload can go.
+            try { Directory.Delete(workspace, recursive: true); } catch { /* best effort */ }
+        }
     }
 
     internal static void ExtractPayload(string destinationPath)
