@@ -18,6 +18,7 @@ internal sealed class AppSettings
     public bool AutoSendAfterCollection { get; set; }
     public bool ScheduledCollectionEnabled { get; set; }
     public List<string> SelectedPrinterKeys { get; set; } = new();
+    public bool PrinterSelectionSaved { get; set; }
     public bool AutomaticUpdatesEnabled { get; set; } = true;
     public string UpdateChannel { get; set; } = "stable";
     public string UpdateManifestPath { get; set; } = "/downloads/printer-collector/update-manifest.json";

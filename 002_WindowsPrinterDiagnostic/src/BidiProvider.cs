@@ -443,12 +443,13 @@ internal static class BidiProvider
 
     /// <summary>
     /// A key must contain a subject word (page, life, marker or contador) and also a count word.
-    /// "jobcount" is excluded explicitly. A key with "life" in it satisfies both tests at once.
+    /// "jobcount" and per-minute speeds are excluded explicitly. A key with "life" in it satisfies
+    /// both tests at once.
     /// </summary>
     private static bool IsLikelyCounterKey(string key)
     {
         var lower = key.ToLowerInvariant();
-        if (lower.Contains("jobcount"))
+        if (lower.Contains("jobcount") || lower.Contains("perminute"))
             return false;
         return (
                 lower.Contains("page")
@@ -498,14 +499,15 @@ internal static class BidiProvider
 
     /// <summary>
     /// Types 1 and 2 are UTF-16 strings, trimmed of trailing nulls. Type 4 is a 32-bit unsigned
-    /// integer when at least 4 bytes are present. Type 7 is split into strings at null characters.
-    /// Any other type becomes hex text.
+    /// integer when at least 4 bytes are present, and type 11 a 64-bit one when at least 8 are.
+    /// Type 7 is split into strings at null characters. Any other type becomes hex text.
     /// </summary>
     private static object DecodePrinterData(uint type, byte[] buffer) =>
         type switch
         {
             1 or 2 => System.Text.Encoding.Unicode.GetString(buffer).TrimEnd('\0'),
             4 when buffer.Length >= 4 => BitConverter.ToUInt32(buffer, 0),
+            11 when buffer.Length >= 8 => BitConverter.ToUInt64(buffer, 0),
             7 => System.Text.Encoding.Unicode.GetString(buffer).Split('\0', StringSplitOptions.RemoveEmptyEntries),
             _ => Convert.ToHexString(buffer),
         };

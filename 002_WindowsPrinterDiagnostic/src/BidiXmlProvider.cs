@@ -11,16 +11,16 @@ namespace WindowsPrinterDiagnostic;
 internal static class BidiXmlProvider
 {
     private static readonly Guid BidiSplClsid = new("2A614240-A4C5-4c33-BD87-1BC709331639");
-    private const string BidiNamespace = "https://schemas.microsoft.com/windows/2005/03/printing/bidi";
+    private const string BidiNamespace = "http://schemas.microsoft.com/windows/2005/03/printing/bidi";
 
     /// <summary>
-    /// Access modes are tried in this order for each device name.
+    /// Access modes are tried in this order for each device name: BIDI_ACCESS_USER, then
+    /// BIDI_ACCESS_ADMINISTRATOR.
     /// </summary>
     private static readonly uint[] BidiAccessAttempts =
     [
-        0u,
-        8u,
-        0x000F000Cu,
+        2u,
+        1u,
     ];
 
     private static readonly string[] KnownReadOnlySchemas =
@@ -205,7 +205,7 @@ internal static class BidiXmlProvider
         List<string> errors = [];
 
         // Every device name is tried with every access mode in order, and the first non-negative
-        // HRESULT wins. With three names, a port and three modes, that is up to 12 BindDevice
+        // HRESULT wins. With three names, a port and two modes, that is up to 8 BindDevice
         // calls.
         foreach (string deviceName in BidiDeviceNameAttempts(printer))
         {
@@ -470,9 +470,10 @@ internal static class BidiXmlProvider
 
     private static string CleanMetricName(string key, string fallback)
     {
-        // The name is the last non-empty segment after a backslash or colon, with "Value" removed.
-        // For example, "\Printer.Supply:TonerLevel" gives "TonerLevel".
-        string? part = key.Split(['\\', ':']).LastOrDefault(p => !string.IsNullOrWhiteSpace(p));
+        // The name is the schema's last segment, before the element that holds the value, with
+        // "Value" removed. For example, "\Printer.Supply:TonerLevel:BIDI_INT" gives "TonerLevel".
+        string[] parts = key.Split(['\\', ':']).Where(p => !string.IsNullOrWhiteSpace(p)).ToArray();
+        string? part = parts.Length > 1 ? parts[parts.Length - 2] : parts.LastOrDefault();
         return (part ?? fallback).Replace("Value", "", StringComparison.OrdinalIgnoreCase).Trim();
     }
 

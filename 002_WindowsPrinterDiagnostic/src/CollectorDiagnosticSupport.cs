@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Security.Cryptography;
@@ -48,7 +49,7 @@ internal static class CollectorSupportLog
     {
         try
         {
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
             var record = JsonSerializer.Serialize(new
             {
                 timestamp = DateTimeOffset.Now, action, stage, message,
@@ -527,6 +528,8 @@ internal sealed class CollectorWindowsService : ServiceBase
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool CloseHandle(IntPtr handle);
 
+    // Synchronized: a session notification and the service loop never check and launch at once.
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private static bool TryStartResidentProcess(string logPath, uint? preferredSessionId = null)
     {
         if (IsResidentRunning()) return true;

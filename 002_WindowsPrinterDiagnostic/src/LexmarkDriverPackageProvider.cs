@@ -73,7 +73,7 @@ internal static class LexmarkDriverPackageProvider
                 printer.RawProviders["Lexmark driver package analysis"] = new Dictionary<string, object?>
                 {
                     ["DriverDirectories"] = driverDirectories,
-                    ["AnalyzedFiles"] = candidateFiles.Select(file => new Dictionary<string, object?>
+                    ["AnalyzedFiles"] = candidateFiles.Take(80).Select(file => new Dictionary<string, object?>
                     {
                         ["path"] = file,
                         ["length"] = new FileInfo(file).Length,

@@ -147,8 +147,8 @@ internal static class LexmarkLocalStatusProvider
     }
 
     /// <summary>
-    /// Points: port match 50, printer name in LatestPrinterObject 30, any serial 20. A profile
-    /// matching only by serial still scores 20 and can be chosen.
+    /// Points: port match 50, printer name in LatestPrinterObject 30, any serial 20 once the port or
+    /// name matched. A profile matching neither scores 0 and is never chosen.
     /// </summary>
     private static int ScoreProfile(Dictionary<string, object?> profile, string port, string name)
     {
@@ -167,7 +167,7 @@ internal static class LexmarkLocalStatusProvider
             score += 30;
         }
 
-        if (!string.IsNullOrWhiteSpace(Convert.ToString(profile.GetValueOrDefault("DeviceSerialNumber"))))
+        if (score > 0 && !string.IsNullOrWhiteSpace(Convert.ToString(profile.GetValueOrDefault("DeviceSerialNumber"))))
         {
             score += 20;
         }
@@ -200,9 +200,9 @@ internal static class LexmarkLocalStatusProvider
             CleanText(printer.PortName)
         }.Where(value => !string.IsNullOrWhiteSpace(value)));
 
-        // Only "lexmark-local" would remain when every id is blank, so this check never passes;
-        // the fallback is not reached.
-        if (string.IsNullOrWhiteSpace(material))
+        // Only "lexmark-local" remains when every id is blank, and then name and driver tell the
+        // printers apart.
+        if (material == "lexmark-local")
         {
             material = $"{printer.Name}|{printer.DriverName}|{printer.PortName}";
         }
@@ -224,9 +224,9 @@ internal static class LexmarkLocalStatusProvider
             ? @"C:\Program Files\Lexmark\Status Center\lmsmc.exe"
             : Path.Combine(installDir, "lmsmc.exe");
 
-        // Only the name;port argument is quoted. The executable path is not, so a path with spaces
-        // splits when it is parsed as a command line.
-        return $"{executable} \"{printer.Name};{printer.PortName}\"";
+        // Both the executable path and the name;port argument are quoted, so spaces in either
+        // survive parsing as a command line.
+        return $"\"{executable}\" \"{printer.Name};{printer.PortName}\"";
     }
 
     private static string? ModelNameFromCode(string modelCode)

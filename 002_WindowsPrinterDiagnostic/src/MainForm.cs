@@ -934,9 +934,9 @@ internal sealed class MainForm : Form
         var selectedKeys = new HashSet<string>(
             _settings.SelectedPrinterKeys,
             StringComparer.OrdinalIgnoreCase);
-        // When no selection has been saved yet, USB printers are pre-checked by default. Once any
-        // key is saved, only saved keys are checked.
-        var hasSavedSelection = selectedKeys.Count > 0;
+        // When no selection has been saved yet, USB printers are pre-checked by default. Once a
+        // selection is saved, even an empty one, only saved keys are checked.
+        var hasSavedSelection = selectedKeys.Count > 0 || _settings.PrinterSelectionSaved;
 
         foreach (var printer in report.Printers)
         {
@@ -1009,6 +1009,7 @@ internal sealed class MainForm : Form
         if (selectedKeys.Count > 0 || _printersGrid.Rows.Count > 0)
         {
             _settings.SelectedPrinterKeys = selectedKeys;
+            _settings.PrinterSelectionSaved = true;
         }
     }
 
@@ -1147,7 +1148,8 @@ internal sealed class MainForm : Form
             AutoSendAfterCollection = _autoSendCheckBox.Checked,
             ScheduledCollectionEnabled = _scheduledCollectionCheckBox.Checked,
             CollectionIntervalMinutes = (int)_intervalMinutesBox.Value,
-            SelectedPrinterKeys = _settings.SelectedPrinterKeys
+            SelectedPrinterKeys = _settings.SelectedPrinterKeys,
+            PrinterSelectionSaved = _settings.PrinterSelectionSaved
         };
 
         // Validation happens after _settings is replaced. An invalid configuration is therefore
@@ -1456,7 +1458,12 @@ internal sealed class MainForm : Form
         }
 
         // The flag is set here, after the settings save, and blocks RunDiagnosticAsync until the
-        // finally block clears it.
+        // finally block clears it. A run started while the save was awaited keeps it.
+        if (_diagnosticRunning)
+        {
+            return;
+        }
+
         _diagnosticRunning = true;
         SetConfigButtonsEnabled(false);
         _configStatusBox.Text =

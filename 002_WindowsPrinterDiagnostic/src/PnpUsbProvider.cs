@@ -68,8 +68,10 @@ internal static class PnpUsbProvider
     {
         var result = new List<Dictionary<string, object?>>();
         using var searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_PnPEntity");
-        foreach (ManagementObject obj in searcher.Get())
+        using var collection = searcher.Get();
+        foreach (ManagementObject obj in collection)
         {
+            using var entity = obj;
             var item = obj.ToDictionary();
             var guid = item.GetString("ClassGuid") ?? "";
             var pnp = item.GetString("PNPDeviceID") ?? "";

@@ -123,7 +123,7 @@ internal static class Program
         bool saveDefaultSelection)
     {
         var savedKeys = new HashSet<string>(settings.SelectedPrinterKeys, StringComparer.OrdinalIgnoreCase);
-        if (savedKeys.Count > 0)
+        if (savedKeys.Count > 0 || settings.PrinterSelectionSaved)
             return report.Printers.Where(printer => savedKeys.Contains(GetPrinterSelectionKey(printer))).ToList();
 
         var usbPrinters = report.Printers.Where(printer => printer.IsUsbPrinter).ToList();

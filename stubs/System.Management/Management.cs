@@ -124,16 +124,20 @@ namespace System.Management
         private static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
         internal ManagementObjectCollection(List<ManagementObject> objects) => _objects = objects;
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         private readonly Dictionary<string, object?> _properties;
 
@@ -144,6 +148,10 @@ namespace System.Management
         public object? this[string propertyName] => _properties.TryGetValue(propertyName, out var value)
             ? value
             : throw new ManagementException("Not found ");
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObject : ManagementBaseObject

@@ -1,18 +1,20 @@
 /* Stand-in for the Windows bidi COM server on machines that have none: ole32's CoCreateInstance
    for CLSID_BidiSpl returns an IBidiSpl2 object that answers from bidi-data.txt beside this library
-   ("[device]" sections of "schema=BIDI_TYPE:value" lines). Mono loads it as libole32.so. BSTRs
-   follow Mono's layout: a malloc'd block whose first 4 bytes hold the byte length, the pointer
-   just after them. */
+   ("[device]" sections of "schema=BIDI_TYPE:value" lines). As the spooler does, it binds only with
+   BIDI_ACCESS_USER or BIDI_ACCESS_ADMINISTRATOR and answers only requests in the bidi namespace.
+   Mono loads it as libole32.so. BSTRs follow Mono's layout: a malloc'd block whose first 4 bytes
+   hold the byte length, the pointer just after them. */
 #include "standin.h"
 
 #define S_OK 0
 #define E_NOTIMPL ((int32_t)0x80004001)
 #define E_NOINTERFACE ((int32_t)0x80004002)
 #define E_HANDLE ((int32_t)0x80070006)
+#define E_INVALIDARG ((int32_t)0x80070057)
 #define E_NOT_FOUND ((int32_t)0x80070490)            /* HRESULT_FROM_WIN32(ERROR_NOT_FOUND) */
 #define E_INVALID_PRINTER_NAME ((int32_t)0x80070709) /* HRESULT_FROM_WIN32(ERROR_INVALID_PRINTER_NAME) */
 #define REGDB_E_CLASSNOTREG ((int32_t)0x80040154)
-#define BIDI_NAMESPACE "https://schemas.microsoft.com/windows/2005/03/printing/bidi"
+#define BIDI_NAMESPACE "http://schemas.microsoft.com/windows/2005/03/printing/bidi"
 
 typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } GUID;
 static const GUID CLSID_BidiSpl = { 0x2A614240, 0xA4C5, 0x4C33, { 0xBD, 0x87, 0x1B, 0xC7, 0x09, 0x33, 0x16, 0x39 } };
@@ -105,7 +107,10 @@ static uint32_t release(bidi_object *self)
 static int32_t bind_device(bidi_object *self, const char16_t *device, uint32_t access)
 {
     char *name = standin_to_utf8(device);
-    (void)access;
+    if (access != 1 && access != 2) { /* BIDI_ACCESS_ADMINISTRATOR, BIDI_ACCESS_USER */
+        free(name);
+        return E_INVALIDARG;
+    }
     load();
     self->device = (char *)find_device(name);
     free(name);
@@ -118,8 +123,9 @@ static int32_t unbind_device(bidi_object *self)
     return S_OK;
 }
 
-/* EnumSchema lists the bound device's schemas; Get answers one schema's value in an element named
-   after the schema's property; any other request is not implemented here. */
+/* EnumSchema lists the bound device's schemas; Get answers one schema's value in a Schema element
+   holding an element named after its BIDI type; a request outside the bidi namespace is refused and
+   any other request is not implemented here. */
 static int32_t send_recv_xml_string(bidi_object *self, const char16_t *request, char16_t **response)
 {
     char *text = standin_to_utf8(request), *start, *answer;
@@ -133,7 +139,9 @@ static int32_t send_recv_xml_string(bidi_object *self, const char16_t *request, 
     for (int i = 0; i < value_count; i++)
         size += strlen(values[i].schema) * 2 + strlen(values[i].value) + 64;
     answer = malloc(size);
-    if (strstr(text, "EnumSchema")) {
+    if (!strstr(text, "xmlns:bidi=\"" BIDI_NAMESPACE "\"")) {
+        result = E_INVALIDARG;
+    } else if (strstr(text, "EnumSchema")) {
         int used = snprintf(answer, size, "<bidi:EnumSchema xmlns:bidi=\"%s\"><Query schema=\"\\Printer\">", BIDI_NAMESPACE);
         for (int i = 0; i < value_count; i++)
             if (strcmp(values[i].device, self->device) == 0)
@@ -146,9 +154,8 @@ static int32_t send_recv_xml_string(bidi_object *self, const char16_t *request, 
             if (strcmp(values[i].device, self->device) == 0 && strcasecmp(values[i].schema, schema) == 0)
                 found = &values[i];
         if (found) {
-            const char *property = strrchr(found->schema, ':') ? strrchr(found->schema, ':') + 1 : found->schema;
-            snprintf(answer, size, "<bidi:Get xmlns:bidi=\"%s\"><Query schema=\"%s\"><%s type=\"%s\">%s</%s></Query></bidi:Get>",
-                BIDI_NAMESPACE, found->schema, property, found->type, found->value, property);
+            snprintf(answer, size, "<bidi:Get xmlns:bidi=\"%s\"><Query schema=\"%s\"><Schema name=\"%s\"><%s>%s</%s></Schema></Query></bidi:Get>",
+                BIDI_NAMESPACE, found->schema, found->schema, found->type, found->value, found->type);
         } else {
             result = E_NOT_FOUND;
         }

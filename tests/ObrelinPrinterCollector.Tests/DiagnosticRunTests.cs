@@ -51,7 +51,11 @@ public sealed class DiagnosticRunTests
         Assert.Equal("4514-646", lexmark.RawProviders["Lexmark local status metadata"]["LexmarkModelCode"]);
         Assert.Contains(lexmark.Counters, counter => counter is { Name: "PageCount", Source: "Bidirectional driver data" } && Convert.ToInt32(counter.Value) == 48213);
         Assert.Contains(lexmark.Consumables, item => item is { Name: "TonerLevel", Source: "Bidirectional driver data" } && Convert.ToInt32(item.Value) == 62);
-        Assert.Equal("Lexmark MS610de", lexmark.RawProviders["Windows bidirectional XML"][@"\Printer.DeviceInfo:Model:Model"]);
+        // The bidi stand-in binds only with the bidi access flags, answers only the bidi namespace and
+        // holds each value in an element named after its type, as the spooler does.
+        Assert.Equal("0x00000002", lexmark.RawProviders["Windows bidirectional XML"]["BindDeviceSelectedAccess"]);
+        Assert.Equal("Lexmark MS610de", lexmark.RawProviders["Windows bidirectional XML"][@"\Printer.DeviceInfo:Model:BIDI_STRING"]);
+        Assert.Contains(lexmark.Counters, counter => counter is { Name: "LifeCount", Source: "Windows bidirectional XML" } && Convert.ToDouble(counter.Value) == 48213);
         Assert.Contains(lexmark.Consumables, item => item is { Name: "MaintenanceKitLevel", Source: "Windows bidirectional XML" } && Convert.ToDouble(item.Value) == 41);
         Assert.Equal(("LW80.PRL.P232", "LW80.PRL.P232", "P232"), (lexmark.Firmware, lexmark.FirmwareFull, lexmark.FirmwareShort));
         Assert.Equal("Lexmark official firmware utility", lexmark.FirmwareSource);
@@ -65,5 +69,18 @@ public sealed class DiagnosticRunTests
         // The bidi stand-in holds no data for the network printer, so its bind fails for that printer alone.
         Assert.Contains("Windows bidirectional XML", hp.ProviderErrors.Keys);
         Assert.DoesNotContain("Windows bidirectional XML", lexmark.ProviderErrors.Keys);
+    }
+
+    [Fact]
+    public void LexmarkInstallProfileGoesOnlyToThePrinterItDescribes()
+    {
+        var described = new PrinterDiagnostic { Name = "Lexmark MS610de", PortName = "USB001", DriverName = "Lexmark Universal v2 XL" };
+        var other = new PrinterDiagnostic { Name = "Lexmark MX310dn", PortName = "USB002", DriverName = "Lexmark Universal v2 XL" };
+
+        LexmarkLocalStatusProvider.Enrich([described, other]);
+
+        Assert.Equal("45146461BK7X2", described.SerialNumber);
+        Assert.Null(other.SerialNumber);
+        Assert.NotEqual(described.LocalPhysicalDeviceKey, other.LocalPhysicalDeviceKey);
     }
 }

@@ -16,6 +16,10 @@ public sealed class SelectionTests
         Assert.Equal([network], Program.ResolveSelectedPrinters(report, saved, settingsPath, true));
         Assert.False(File.Exists(settingsPath));
 
+        // A selection cleared on purpose stays empty: the USB default is neither sent nor stored.
+        Assert.Empty(Program.ResolveSelectedPrinters(report, new AppSettings { PrinterSelectionSaved = true }, settingsPath, true));
+        Assert.False(File.Exists(settingsPath));
+
         var empty = new AppSettings();
         Assert.Equal([usb], Program.ResolveSelectedPrinters(report, empty, settingsPath, true));
         Assert.Equal([Program.GetPrinterSelectionKey(usb)], AppSettings.Load(settingsPath).SelectedPrinterKeys);
