@@ -106,11 +106,10 @@ static uint32_t release(bidi_object *self)
 
 static int32_t bind_device(bidi_object *self, const char16_t *device, uint32_t access)
 {
-    char *name = standin_to_utf8(device);
-    if (access != 1 && access != 2) { /* BIDI_ACCESS_ADMINISTRATOR, BIDI_ACCESS_USER */
-        free(name);
+    char *name;
+    if (access != 1 && access != 2) /* BIDI_ACCESS_ADMINISTRATOR, BIDI_ACCESS_USER */
         return E_INVALIDARG;
-    }
+    name = standin_to_utf8(device);
     load();
     self->device = (char *)find_device(name);
     free(name);
