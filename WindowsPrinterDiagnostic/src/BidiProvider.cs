@@ -174,8 +174,7 @@ internal static class BidiProvider
         );
         // ERROR_MORE_DATA is the expected reply to the size probe. Any other non-zero status means
         // the value is missing or cannot be read.
-        const uint ERROR_MORE_DATA = 234;
-        if (status != ERROR_MORE_DATA && status != 0)
+        if (status != NativeMethods.ERROR_MORE_DATA && status != NativeMethods.ERROR_SUCCESS)
         {
             raw[key + "\\" + valueName] = new Dictionary<string, object?>
             {
@@ -200,7 +199,7 @@ internal static class BidiProvider
             buffer.Length,
             out needed
         );
-        if (status != 0)
+        if (status != NativeMethods.ERROR_SUCCESS)
         {
             raw[key + "\\" + valueName] = new Dictionary<string, object?>
             {
@@ -498,17 +497,18 @@ internal static class BidiProvider
     }
 
     /// <summary>
-    /// Types 1 and 2 are UTF-16 strings, trimmed of trailing nulls. Type 4 is a 32-bit unsigned
-    /// integer when at least 4 bytes are present, and type 11 a 64-bit one when at least 8 are.
-    /// Type 7 is split into strings at null characters. Any other type becomes hex text.
+    /// REG_SZ and REG_EXPAND_SZ are UTF-16 strings, trimmed of trailing nulls. REG_DWORD is a
+    /// 32-bit unsigned integer when at least 4 bytes are present, and REG_QWORD a 64-bit one when
+    /// at least 8 are. REG_MULTI_SZ is split into strings at null characters. Any other type
+    /// becomes hex text.
     /// </summary>
     private static object DecodePrinterData(uint type, byte[] buffer) =>
         type switch
         {
-            1 or 2 => System.Text.Encoding.Unicode.GetString(buffer).TrimEnd('\0'),
-            4 when buffer.Length >= 4 => BitConverter.ToUInt32(buffer, 0),
-            11 when buffer.Length >= 8 => BitConverter.ToUInt64(buffer, 0),
-            7 => System.Text.Encoding.Unicode.GetString(buffer).Split('\0', StringSplitOptions.RemoveEmptyEntries),
+            NativeMethods.REG_SZ or NativeMethods.REG_EXPAND_SZ => System.Text.Encoding.Unicode.GetString(buffer).TrimEnd('\0'),
+            NativeMethods.REG_DWORD when buffer.Length >= 4 => BitConverter.ToUInt32(buffer, 0),
+            NativeMethods.REG_QWORD when buffer.Length >= 8 => BitConverter.ToUInt64(buffer, 0),
+            NativeMethods.REG_MULTI_SZ => System.Text.Encoding.Unicode.GetString(buffer).Split('\0', StringSplitOptions.RemoveEmptyEntries),
             _ => Convert.ToHexString(buffer),
         };
 

@@ -16,6 +16,7 @@ internal static class NativeMethods
     public const uint REG_EXPAND_SZ = 2;
     public const uint REG_DWORD = 4;
     public const uint REG_MULTI_SZ = 7;
+    public const uint REG_QWORD = 11;
 
     [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool OpenPrinter(string pPrinterName, out NativePrinterHandle phPrinter, nint pDefault);
