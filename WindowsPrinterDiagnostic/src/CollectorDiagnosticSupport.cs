@@ -111,7 +111,7 @@ internal static class CollectorSupportLog
 
         try
         {
-            using var service = new ServiceController("ObrelinPrinterCollector");
+            using var service = new ServiceController(CollectorWindowsService.WindowsServiceName);
             snapshot["serviceStatus"] = service.Status.ToString();
             snapshot["serviceCanStop"] = service.CanStop;
         }

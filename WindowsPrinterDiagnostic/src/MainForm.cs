@@ -1262,7 +1262,7 @@ internal sealed class MainForm : Form
                 return service;
             }
 
-            using var controller = new ServiceController("ObrelinPrinterCollector");
+            using var controller = new ServiceController(CollectorWindowsService.WindowsServiceName);
             var status = controller.Status;
             // Any status other than Running, including StartPending, is reported as a failure.
             if (status != ServiceControllerStatus.Running)
@@ -1291,7 +1291,7 @@ internal sealed class MainForm : Form
         // unreadable or malformed state file) ends in the catch and shows "not validated".
         try
         {
-            using var controller = new ServiceController("ObrelinPrinterCollector");
+            using var controller = new ServiceController(CollectorWindowsService.WindowsServiceName);
             // The service must be Running before the resident state file is consulted at all.
             if (controller.Status != ServiceControllerStatus.Running)
             {
