@@ -31,7 +31,7 @@ internal sealed class MainForm : Form
     private readonly TextBox _configStatusBox = new();
     private readonly Button _saveSettingsButton = new();
     private readonly Button _testServerButton = new();
-    private readonly Button _sendLastButton = new();
+    private readonly Button _collectAndSendNowButton = new();
     private readonly Button _openSupportLogsButton = new();
     private readonly Button _minimizeToTrayButton = new();
     private readonly System.Windows.Forms.Timer _residentHealthTimer = new();
@@ -738,7 +738,7 @@ internal sealed class MainForm : Form
         };
         ConfigureButton(_saveSettingsButton, "Salvar configuração", CollectorTheme.Primary);
         ConfigureButton(_testServerButton, "Testar servidor", CollectorTheme.SurfaceRaised);
-        ConfigureButton(_sendLastButton, "Coletar e enviar agora", CollectorTheme.SurfaceRaised);
+        ConfigureButton(_collectAndSendNowButton, "Coletar e enviar agora", CollectorTheme.SurfaceRaised);
         ConfigureButton(_openSupportLogsButton, "Abrir logs técnicos", CollectorTheme.SurfaceRaised);
         _saveSettingsButton.Click += async (_, _) => await ExecuteConfigButtonAsync(
             "save-settings",
@@ -746,7 +746,7 @@ internal sealed class MainForm : Form
         _testServerButton.Click += async (_, _) => await ExecuteConfigButtonAsync(
             "test-server",
             TestServerAsync);
-        _sendLastButton.Click += async (_, _) => await ExecuteConfigButtonAsync(
+        _collectAndSendNowButton.Click += async (_, _) => await ExecuteConfigButtonAsync(
             "collect-and-send-now",
             CollectAndSendNowAsync);
         _openSupportLogsButton.Click += (_, _) =>
@@ -773,7 +773,7 @@ internal sealed class MainForm : Form
 
         buttons.Controls.Add(_saveSettingsButton);
         buttons.Controls.Add(_testServerButton);
-        buttons.Controls.Add(_sendLastButton);
+        buttons.Controls.Add(_collectAndSendNowButton);
         buttons.Controls.Add(_openSupportLogsButton);
         panel.Controls.Add(buttons, 0, 7);
 
@@ -1070,7 +1070,7 @@ internal sealed class MainForm : Form
                 DiagnosticRunning = _diagnosticRunning,
                 SaveEnabled = _saveSettingsButton.Enabled,
                 TestEnabled = _testServerButton.Enabled,
-                SendEnabled = _sendLastButton.Enabled,
+                SendEnabled = _collectAndSendNowButton.Enabled,
                 PrinterRows = _printersGrid.Rows.Count,
                 SelectedPrinters = GetSelectedPrinterKeysFromGrid().Count
             });
@@ -1752,7 +1752,7 @@ internal sealed class MainForm : Form
     {
         _saveSettingsButton.Enabled = enabled;
         _testServerButton.Enabled = enabled;
-        _sendLastButton.Enabled = enabled;
+        _collectAndSendNowButton.Enabled = enabled;
     }
 
     private void SetOpenButtonsEnabled(bool enabled)
