@@ -29,7 +29,7 @@ internal static class WmiPrinterProvider
                 Comment = raw.GetString("Comment"),
                 PnpDeviceId = raw.GetString("PNPDeviceID"),
                 Manufacturer = raw.GetString("Manufacturer"),
-                Model = ModelFromName(raw.GetString("Name"), raw.GetString("DriverName")),
+                Model = ModelFromDriverOrName(raw.GetString("Name"), raw.GetString("DriverName")),
                 RawProviders = { ["WMI Win32_Printer"] = raw }
             };
             printers.Add(printer);
@@ -38,7 +38,7 @@ internal static class WmiPrinterProvider
         return printers;
     }
 
-    private static string? ModelFromName(string? name, string? driver)
+    private static string? ModelFromDriverOrName(string? name, string? driver)
     {
         if (!string.IsNullOrWhiteSpace(driver))
             return driver;
