@@ -15,12 +15,12 @@ internal sealed class UserActivityMessageFilter : System.Windows.Forms.IMessageF
     public bool PreFilterMessage(ref System.Windows.Forms.Message message)
     {
         // 0x0100 to 0x0109 covers the keyboard messages from WM_KEYDOWN through WM_UNICHAR.
-        const int first = 0x0100;
-        const int last = 0x0109;
+        const int firstKeyboard = 0x0100;
+        const int lastKeyboard = 0x0109;
         // 0x0200 to 0x020E covers the mouse messages from WM_MOUSEMOVE through WM_MOUSEHWHEEL.
         const int firstMouse = 0x0200;
         const int lastMouse = 0x020E;
-        if ((message.Msg is >= first and <= last) ||
+        if ((message.Msg is >= firstKeyboard and <= lastKeyboard) ||
             (message.Msg is >= firstMouse and <= lastMouse))
         {
             _onActivity();
