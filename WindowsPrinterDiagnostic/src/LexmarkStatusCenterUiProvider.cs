@@ -168,7 +168,7 @@ internal static class LexmarkStatusCenterUiProvider
         }
 
         // The visual gauge is only a fallback, used when no black toner percentage came from text.
-        // The check uses the same name filter as line 38.
+        // The check uses the same name filter as the black toner check in Enrich.
         if (!printer.Consumables.Any(item => ContainsAny(item.Name, "toner", "cartucho", "cartridge") &&
             !ContainsAny(item.Name, "ciano", "cyan", "magenta", "amarelo", "yellow")))
         {
@@ -816,9 +816,9 @@ internal static class LexmarkStatusCenterUiProvider
 
             // This search is recursive and depth-first. Any UI Automation failure in a subtree
             // ends the whole search with null, including a failure at the root.
-            foreach (object child in root.FindAll(TreeScope.Children, Condition.TrueCondition))
+            foreach (AutomationElement child in root.FindAll(TreeScope.Children, Condition.TrueCondition))
             {
-                AutomationElement? found = FindFirstDescendant((AutomationElement)child, predicate);
+                AutomationElement? found = FindFirstDescendant(child, predicate);
                 if (found is not null)
                 {
                     return found;
