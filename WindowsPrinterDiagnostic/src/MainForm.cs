@@ -1181,7 +1181,7 @@ internal sealed class MainForm : Form
         {
             // The service check runs off the UI thread because it may wait on the Service Control
             // Manager.
-            var startupResult = await Task.Run(() => ConfigureStartupTask(
+            var startupResult = await Task.Run(() => ConfigureSupervisorService(
                 _settings.ScheduledCollectionEnabled,
                 _settings.CollectionIntervalMinutes));
             CollectorSupportLog.Write(
@@ -1237,7 +1237,7 @@ internal sealed class MainForm : Form
         }
     }
 
-    internal static (bool Success, string Message) ConfigureStartupTask(
+    internal static (bool Success, string Message) ConfigureSupervisorService(
         bool enabled,
         int intervalMinutes = 5)
     {

@@ -28,7 +28,7 @@ public sealed class SupervisorServiceTests : IDisposable
     {
         Environment.SetEnvironmentVariable("DISPLAY", null);
 
-        var result = MainForm.ConfigureStartupTask(true, 1);
+        var result = MainForm.ConfigureSupervisorService(true, 1);
 
         Assert.True(result.Success, result.Message);
         Assert.StartsWith("Servico supervisor ObrelinPrinterCollector instalado e em execucao.", result.Message);
@@ -44,7 +44,7 @@ public sealed class SupervisorServiceTests : IDisposable
     {
         Assert.False(string.IsNullOrEmpty(_display), "The resident needs an X display (DISPLAY).");
 
-        Assert.True(MainForm.ConfigureStartupTask(true, 1).Success);
+        Assert.True(MainForm.ConfigureSupervisorService(true, 1).Success);
 
         Match started = Match.Empty;
         Assert.True(WaitFor(() => (started = Regex.Match(ServiceLogSinceStart(), @"Resident started in session 1; processId=(\d+)\.")).Success));
@@ -60,7 +60,7 @@ public sealed class SupervisorServiceTests : IDisposable
         using (var key = Registry.LocalMachine.CreateSubKey(ServiceKey))
             key.SetValue("ImagePath", "\"/nao-existe/ObrelinPrinterCollector.exe\" --service");
 
-        var (success, message) = MainForm.ConfigureStartupTask(true, 1);
+        var (success, message) = MainForm.ConfigureSupervisorService(true, 1);
 
         Assert.False(success);
         Assert.StartsWith("O servico supervisor do Windows nao esta disponivel neste computador: Cannot start service ObrelinPrinterCollector", message);
@@ -71,7 +71,7 @@ public sealed class SupervisorServiceTests : IDisposable
     public void ScStopReachesTheServicesOnStopSoItsProcessEndsByItself()
     {
         Environment.SetEnvironmentVariable("DISPLAY", null);
-        Assert.True(MainForm.ConfigureStartupTask(true, 1).Success);
+        Assert.True(MainForm.ConfigureSupervisorService(true, 1).Success);
         int processId;
         using (var key = Registry.LocalMachine.OpenSubKey(ServiceKey)!)
             processId = (int)key.GetValue("ProcessId")!;
