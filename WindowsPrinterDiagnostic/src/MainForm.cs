@@ -928,15 +928,9 @@ internal sealed class MainForm : Form
     private void FillGrid(DiagnosticReport report)
     {
         _printersGrid.Rows.Clear();
-        Program.ResolveSelectedPrinters(report, _settings, Program.GetSettingsPath(), true);
-        // Key comparison ignores case, so saved keys match printers whose identifiers differ only
-        // in letter case.
-        var selectedKeys = new HashSet<string>(
-            _settings.SelectedPrinterKeys,
-            StringComparer.OrdinalIgnoreCase);
-        // When no selection has been saved yet, USB printers are pre-checked by default. Once a
-        // selection is saved, even an empty one, only saved keys are checked.
-        var hasSavedSelection = selectedKeys.Count > 0 || _settings.PrinterSelectionSaved;
+        // The rows are checked as the send resolves them: the saved keys, ignoring case, or the
+        // USB printers while no selection has been saved.
+        var selectedPrinters = Program.ResolveSelectedPrinters(report, _settings, Program.GetSettingsPath(), true);
 
         foreach (var printer in report.Printers)
         {
@@ -946,7 +940,7 @@ internal sealed class MainForm : Form
                 " / ",
                 new[] { printer.UsbVid, printer.UsbPid }.Where(value => !string.IsNullOrWhiteSpace(value)));
             var key = Program.GetPrinterSelectionKey(printer);
-            var selected = hasSavedSelection ? selectedKeys.Contains(key) : printer.IsUsbPrinter;
+            var selected = selectedPrinters.Contains(printer);
             var rowIndex = _printersGrid.Rows.Add(
                 selected,
                 printer.Name ?? "",
